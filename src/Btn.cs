@@ -1,0 +1,21 @@
+using System;
+using System.Drawing;
+using System.Drawing.Drawing2D;
+using System.Drawing.Imaging;
+using System.Windows.Forms;
+
+namespace IxlaNix
+{
+    // одна кликабельная область
+    internal class Btn
+    {
+        public Rectangle R;
+        public string Text, Key;
+        public bool Hover, Down, Enabled = true, Visible = true;
+        public Action Click;
+        /// <summary>
+        /// Kind defaults to "slot" when it is not set.
+        /// </summary>
+        public string Kind = "slot";
+    }
+}
