@@ -81,10 +81,16 @@ namespace IxlaNix
             if (running) return;
             running = true;
             play.Enabled = check.Enabled = false;
-            Updater u = upd = new Updater { FullCheck = full, Cancelled = delegate { return closed; } };
-            u.Status = delegate(string s, string note) { Ui(delegate { Show(s, note); }); };
-            u.Progress = delegate(double f, double all) { Ui(delegate { fileDone = f; allDone = all; }); };
-            u.NewsLoaded = delegate(List<string[]> n) { Ui(delegate { news = n; }); };
+            // one Updater a launch, so its log IxlaNix.log holds every run of this launch
+            if (upd == null)
+            {
+                upd = new Updater { Cancelled = delegate { return closed; } };
+                upd.Status = delegate(string s, string note) { Ui(delegate { Show(s, note); }); };
+                upd.Progress = delegate(double f, double all) { Ui(delegate { fileDone = f; allDone = all; }); };
+                upd.NewsLoaded = delegate(List<string[]> n) { Ui(delegate { news = n; }); };
+            }
+            Updater u = upd;
+            u.FullCheck = full;
             new Thread(delegate()
             {
                 try { u.Run(); }
