@@ -14,9 +14,9 @@ public class Tests
 {
     static readonly string Bin = AppDomain.CurrentDomain.BaseDirectory;
     static readonly int GamePort = FreePort();
-    static readonly string Url = Serve("serial|5\ngame|element/elementclient.exe\nclient|1.5.5|{0}client.zip|1610612736\nauth|{0}login\nserver|Test|127.0.0.1|" + GamePort + "\ndelete|element/old.txt",
+    static readonly string Site = Folder();
+    static readonly string Url = Serve(Site, GamePort, "serial|5\ngame|element/elementclient.exe\nclient|1.5.5|{0}client.zip|1610612736\nauth|{0}login\nserver|Test|127.0.0.1|" + GamePort + "\ndelete|element/old.txt",
         "element/a.txt", "new", "element/b.txt", "same");
-    static string site;
 
     static int FreePort()
     {
@@ -40,15 +40,13 @@ public class Tests
     }
 
     // the stand-in servers over a data folder with this head and these game files; {0} is the site's url
-    static string Serve(string head, params string[] files)
+    static string Serve(string site, int gamePort, string head, params string[] files)
     {
         string url = "http://127.0.0.1:" + FreePort() + "/";
         List<string> data = new List<string>(files);
         for (int i = 0; i < data.Count; i += 2) data[i] = "files/" + data[i];
         data.AddRange(new string[] { "head.txt", string.Format(head, url), "news.txt", "## Новость|01.12.2026\nТекст", "accounts.txt", "demo|secret" });
-        string d = Folder(data.ToArray());
-        site = Folder();
-        Server.Start(d, site, new Uri(url).Port, GamePort);
+        Server.Start(Folder(data.ToArray()), site, new Uri(url).Port, gamePort);
         return url;
     }
 
@@ -78,9 +76,9 @@ public class Tests
     [Fact]
     public void UpdateStopsOnABadSignatureAndTakesNothingFromTheManifest()
     {
-        Directory.CreateDirectory(Path.Combine(site, "bad"));
-        File.WriteAllText(Path.Combine(site, "bad/manifest.txt"), File.ReadAllText(Path.Combine(site, "manifest.txt")) + "delete|element/elementclient.exe\n");
-        File.Copy(Path.Combine(site, "manifest.sig"), Path.Combine(site, "bad/manifest.sig"), true);
+        Directory.CreateDirectory(Path.Combine(Site, "bad"));
+        File.WriteAllText(Path.Combine(Site, "bad/manifest.txt"), File.ReadAllText(Path.Combine(Site, "manifest.txt")) + "delete|element/elementclient.exe\n");
+        File.Copy(Path.Combine(Site, "manifest.sig"), Path.Combine(Site, "bad/manifest.sig"), true);
         string root = Folder("element/elementclient.exe", "x");
         UpdateException ex = Assert.Throws<UpdateException>(delegate { NewUpdater(root, Url + "bad/").Run(); });
         Assert.Equal("Подпись списка обновлений неверна — обновление отменено", ex.Message);
@@ -152,11 +150,11 @@ public class Tests
     public void TheLauncherStartsUpdatesItselfAndStartsTheNewLauncher()
     {
         // the "new launcher" served only leaves a file "started" beside itself
-        string root = Folder(), built = Path.Combine(Folder(), "IxlaNix.exe");
+        string root = Folder(), site = Folder(), built = Path.Combine(Folder(), "IxlaNix.exe");
         new Microsoft.CSharp.CSharpCodeProvider().CompileAssemblyFromSource(new System.CodeDom.Compiler.CompilerParameters { GenerateExecutable = true, OutputAssembly = built },
             "class P { static void Main() { System.IO.File.WriteAllText(System.AppDomain.CurrentDomain.BaseDirectory + \"started\", \"\"); } }");
         byte[] exe = File.ReadAllBytes(built);
-        string url = Serve("launcher|3.4.1|" + Crypto.Sha256File(built, delegate { }) + "|" + exe.Length, "IxlaNix.exe", "");
+        string url = Serve(site, FreePort(), "launcher|3.4.1|" + Crypto.Sha256File(built, delegate { }) + "|" + exe.Length, "IxlaNix.exe", "");
         using (FileStream fs = File.Create(Path.Combine(site, "files/IxlaNix.exe.gz")))
         using (System.IO.Compression.GZipStream z = new System.IO.Compression.GZipStream(fs, System.IO.Compression.CompressionMode.Compress)) z.Write(exe, 0, exe.Length);
         File.WriteAllText(Path.Combine(root, "IxlaNix.exe.config"), "<configuration><appSettings><add key=\"UpdateUrls\" value=\"http://127.0.0.1:1/ " + url + "\"/></appSettings></configuration>");

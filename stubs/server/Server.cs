@@ -32,7 +32,9 @@ namespace IxlaNix.Stubs
         {
             Make(data, site);
             HashSet<string> accounts = new HashSet<string>(File.ReadAllLines(Path.Combine(data, "accounts.txt")));
-            new TcpListener(IPAddress.Loopback, gamePort).Start();
+            TcpListener game = new TcpListener(IPAddress.Loopback, gamePort);
+            game.Start();
+            new Thread(delegate() { while (true) game.AcceptTcpClient().Close(); }) { IsBackground = true }.Start();
             HttpListener http = new HttpListener();
             http.Prefixes.Add("http://127.0.0.1:" + httpPort + "/");
             http.Start();
