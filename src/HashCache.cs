@@ -32,7 +32,7 @@ namespace IxlaNix
             return map.TryGetValue(path, out v) && v.StartsWith(stamp) ? v.Substring(stamp.Length) : null;
         }
 
-        public void Put(string path, FileInfo fi, string sha) { fi.Refresh(); map[path] = Stamp(fi) + sha; }
+        public void Put(string path, FileInfo fi, string sha) { map[path] = Stamp(fi) + sha; }
 
         public void Remove(string path) { map.Remove(path); }
 

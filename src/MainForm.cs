@@ -61,7 +61,7 @@ namespace IxlaNix
             if (IsHandleCreated && !closed) BeginInvoke(new Action(delegate { a(); Invalidate(); }));
         }
 
-        void Show(string s, string note) { StatusText = s; StatusNote = note; Invalidate(); }
+        void SetStatus(string s, string note) { StatusText = s; StatusNote = note; Invalidate(); }
 
         protected override void OnLoad(EventArgs e)
         {
@@ -85,22 +85,22 @@ namespace IxlaNix
             if (upd == null)
             {
                 upd = new Updater { Cancelled = delegate { return closed; } };
-                upd.Status = delegate(string s, string note) { Ui(delegate { Show(s, note); }); };
+                upd.Status = delegate(string s, string note) { Ui(delegate { SetStatus(s, note); }); };
                 upd.Progress = delegate(double f, double all) { Ui(delegate { fileDone = f; allDone = all; }); };
                 upd.NewsLoaded = delegate(List<string[]> n) { Ui(delegate { news = n; }); };
             }
-            Updater u = upd;
-            u.FullCheck = full;
+            upd.FullCheck = full; upd.NeedClient = false;
             new Thread(delegate()
             {
-                try { u.Run(); }
-                catch (Exception ex) { u.Log("error: " + ex.Message); Ui(delegate { Show(ex.Message, ""); }); }
-                Ui(delegate { Done(u); });
+                try { upd.Run(); }
+                catch (Exception ex) { upd.Log("error: " + ex.Message); Ui(delegate { SetStatus(ex.Message, ""); }); }
+                Ui(Done);
             }) { IsBackground = true }.Start();
         }
 
-        void Done(Updater u)
+        void Done()
         {
+            Updater u = upd;
             running = false;
             if (u.SelfUpdated)
             {
@@ -129,19 +129,19 @@ namespace IxlaNix
             {
                 string token;
                 string err = Auth.Login(Program.AuthUrl, LoginBox.Text, PassBox.Text, out token);
-                if (err != null) { Show(err, ""); return; }
+                if (err != null) { SetStatus(err, ""); return; }
                 args = "\"" + LoginBox.Text + "\" " + token;
             }
             string exe = Path.Combine(Program.Root, Program.GameExe);
             Process.Start(new ProcessStartInfo(exe, args) { WorkingDirectory = Path.GetDirectoryName(exe), UseShellExecute = false });
-            Show(L.T("Игра запущена"), "");
+            SetStatus(L.T("Игра запущена"), "");
         }
 
         void Press(Btn b)
         {
             if (!b.Visible || !b.Enabled) return;
             try { b.Click(); }
-            catch (Exception ex) { Show(ex.Message, ""); }
+            catch (Exception ex) { SetStatus(ex.Message, ""); }
         }
 
         protected override void OnMouseMove(MouseEventArgs e)
