@@ -100,15 +100,14 @@ namespace IxlaNix
 
         void Done()
         {
-            Updater u = upd;
             running = false;
-            if (u.SelfUpdated)
+            if (upd.SelfUpdated)
             {
                 Process.Start(new ProcessStartInfo(Application.ExecutablePath) { UseShellExecute = false });
                 Close();
                 return;
             }
-            client.Visible = u.NeedClient && Program.ClientUrl != null;
+            client.Visible = upd.NeedClient && Program.ClientUrl != null;
             check.Enabled = true;
             play.Enabled = File.Exists(Path.Combine(Program.Root, Program.GameExe));
             LoginBox.Visible = PassBox.Visible = Program.AuthUrl != null;
