@@ -15,8 +15,8 @@ public class Tests
     static readonly string Bin = AppDomain.CurrentDomain.BaseDirectory;
     static readonly int GamePort = FreePort();
     static readonly string Site = Folder();
-    static readonly string Url = Serve(Site, GamePort, "serial|5\ngame|element/elementclient.exe\nclient|1.5.5|{0}client.zip|1610612736\nauth|{0}login\nserver|Test|127.0.0.1|" + GamePort + "\ndelete|element/old.txt",
-        "element/a.txt", "new", "element/b.txt", "same");
+    static readonly string Url = Serve(Site, GamePort, Data("serial|5\ngame|element/elementclient.exe\nclient|1.5.5|{0}client.zip|1610612736\nauth|{0}login\nserver|Test|127.0.0.1|" + GamePort + "\ndelete|element/old.txt",
+        "element/a.txt", "new", "element/b.txt", "same"));
 
     static int FreePort()
     {
@@ -39,14 +39,20 @@ public class Tests
         return d;
     }
 
-    // the stand-in servers over a data folder with this head and these game files; {0} is the site's url
-    static string Serve(string site, int gamePort, string head, params string[] files)
+    // a data folder for the stand-in server: this head ({0} stands for the site's url) and these game files
+    static string Data(string head, params string[] files)
     {
-        string url = "http://127.0.0.1:" + FreePort() + "/";
         List<string> data = new List<string>(files);
         for (int i = 0; i < data.Count; i += 2) data[i] = "files/" + data[i];
-        data.AddRange(new string[] { "head.txt", string.Format(head, url), "news.txt", "## Новость|01.12.2026\nТекст", "accounts.txt", "demo|secret" });
-        Server.Start(Folder(data.ToArray()), site, new Uri(url).Port, gamePort);
+        data.AddRange(new string[] { "head.txt", head, "news.txt", "## Новость|01.12.2026\nТекст", "accounts.txt", "demo|secret" });
+        return Folder(data.ToArray());
+    }
+
+    static string Serve(string site, int gamePort, string data)
+    {
+        string url = "http://127.0.0.1:" + FreePort() + "/", head = Path.Combine(data, "head.txt");
+        File.WriteAllText(head, string.Format(File.ReadAllText(head), url));
+        Server.Start(data, site, new Uri(url).Port, gamePort);
         return url;
     }
 
@@ -150,13 +156,12 @@ public class Tests
     public void TheLauncherStartsUpdatesItselfAndStartsTheNewLauncher()
     {
         // the "new launcher" served only leaves a file "started" beside itself
-        string root = Folder(), site = Folder(), built = Path.Combine(Folder(), "IxlaNix.exe");
+        string root = Folder(), data = Data("", "IxlaNix.exe", ""), built = Path.Combine(data, "files/IxlaNix.exe");
         new Microsoft.CSharp.CSharpCodeProvider().CompileAssemblyFromSource(new System.CodeDom.Compiler.CompilerParameters { GenerateExecutable = true, OutputAssembly = built },
             "class P { static void Main() { System.IO.File.WriteAllText(System.AppDomain.CurrentDomain.BaseDirectory + \"started\", \"\"); } }");
         byte[] exe = File.ReadAllBytes(built);
-        string url = Serve(site, FreePort(), "launcher|3.4.1|" + Crypto.Sha256File(built, delegate { }) + "|" + exe.Length, "IxlaNix.exe", "");
-        using (FileStream fs = File.Create(Path.Combine(site, "files/IxlaNix.exe.gz")))
-        using (System.IO.Compression.GZipStream z = new System.IO.Compression.GZipStream(fs, System.IO.Compression.CompressionMode.Compress)) z.Write(exe, 0, exe.Length);
+        File.WriteAllText(Path.Combine(data, "head.txt"), "launcher|3.4.1|" + Crypto.Sha256File(built, delegate { }) + "|" + exe.Length);
+        string url = Serve(Folder(), FreePort(), data);
         File.WriteAllText(Path.Combine(root, "IxlaNix.exe.config"), "<configuration><appSettings><add key=\"UpdateUrls\" value=\"http://127.0.0.1:1/ " + url + "\"/></appSettings></configuration>");
         File.Copy(Path.Combine(Bin, "IxlaNix.exe"), Path.Combine(root, "IxlaNix.exe"));
         Assert.True(Process.Start(new ProcessStartInfo("mono", "\"" + Path.Combine(root, "IxlaNix.exe") + "\"") { UseShellExecute = false }).WaitForExit(60000));
