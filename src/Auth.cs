@@ -42,7 +42,7 @@ namespace IxlaNix
                 // response carries a status code that is mapped to a message.
                 HttpWebResponse hr = wex.Response as HttpWebResponse;
                 if (hr == null) return L.T("Нет связи с сервером входа (") + wex.Message + ")";
-                int code = (int)hr.StatusCode;
+                int code = (int)hr.StatusCode; hr.Close();
                 if (code == 401) return L.T("Неверный логин или пароль");
                 if (code == 429) return L.T("Слишком много попыток входа — подождите минуту");
                 if (code == 400) return L.T("Сервер входа не принял запрос");
