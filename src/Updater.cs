@@ -19,11 +19,11 @@ namespace IxlaNix
         readonly string root = Program.Root;
         public Action<string, string> Status;
         public Action<double, double> Progress;
-        public Func<bool> Cancelled;
         /// <summary>
         /// Run only reads this hook and throws when it returns true, so the caller sets it before
         /// Run, and it must not be null.
         /// </summary>
+        public Func<bool> Cancelled;
         public bool FullCheck;
         public string BaseUrl;
         public bool SelfUpdated;
