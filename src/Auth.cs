@@ -1,6 +1,4 @@
 using System;
-using System.Drawing.Imaging;
-using System.Drawing.Text;
 using System.IO;
 using System.Net;
 using System.Text;
